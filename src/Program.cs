@@ -12,7 +12,7 @@ namespace SvgRun
     {
         const string KeyDir = "appdir:";
         const string KeyArgs = "appargs:";
-        const string KeyApps = "appname:";
+        const string KeyName = "appname:";
         const string KeyOut = "appout";
         const string KeySync = "appsync";
 
@@ -110,8 +110,8 @@ namespace SvgRun
                                 appDir = temp.Replace(KeyDir, string.Empty).Trim();
                             else if (temp.StartsWith(KeyArgs, StringComparison.OrdinalIgnoreCase))
                                 appArgs = temp.Replace(KeyArgs, string.Empty).Trim();
-                            else if (temp.StartsWith(KeyApps, StringComparison.OrdinalIgnoreCase))
-                                appName = temp.Replace(KeyApps, string.Empty).Trim();
+                            else if (temp.StartsWith(KeyName, StringComparison.OrdinalIgnoreCase))
+                                appName = temp.Replace(KeyName, string.Empty).Trim();
                             else if (temp.StartsWith(KeyOut, StringComparison.OrdinalIgnoreCase))
                                 appOut = temp.Replace(KeyOut, string.Empty).Trim();
                             else
