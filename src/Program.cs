@@ -89,34 +89,34 @@ namespace SvgRun
                     using (var sr = new StreamReader(pipeClient))
                     {
                         // Sync with the server peer, skip all messages until its sync token
-                        string temp;
+                        string line;
                         // If the pipe closes before any sync token arrives, ReadLine returns null
                         // and StartsWith throws, which the outer catch reports as exit code 1.
                         do
-                            temp = sr.ReadLine();
-                        while (!temp
+                            line = sr.ReadLine();
+                        while (!line
                             .StartsWith(KeySync,
                             StringComparison.OrdinalIgnoreCase));
 
                         // Every line after the sync token is a setting or an echo; reading stops
                         // only when the server closes its end of the pipe, so settings sent later
                         // overwrite earlier ones.
-                        while ((temp = sr.ReadLine()) != null)
+                        while ((line = sr.ReadLine()) != null)
                         {
-                            temp = temp.Trim();
+                            line = line.Trim();
                             // Matching is case-insensitive, but Replace is case-sensitive, so a
                             // key sent in another case stays in the value.
-                            if (temp.StartsWith(KeyDir, StringComparison.OrdinalIgnoreCase))
-                                appDir = temp.Replace(KeyDir, string.Empty).Trim();
-                            else if (temp.StartsWith(KeyArgs, StringComparison.OrdinalIgnoreCase))
-                                appArgs = temp.Replace(KeyArgs, string.Empty).Trim();
-                            else if (temp.StartsWith(KeyName, StringComparison.OrdinalIgnoreCase))
-                                appName = temp.Replace(KeyName, string.Empty).Trim();
-                            else if (temp.StartsWith(KeyOut, StringComparison.OrdinalIgnoreCase))
-                                appOut = temp.Replace(KeyOut, string.Empty).Trim();
+                            if (line.StartsWith(KeyDir, StringComparison.OrdinalIgnoreCase))
+                                appDir = line.Replace(KeyDir, string.Empty).Trim();
+                            else if (line.StartsWith(KeyArgs, StringComparison.OrdinalIgnoreCase))
+                                appArgs = line.Replace(KeyArgs, string.Empty).Trim();
+                            else if (line.StartsWith(KeyName, StringComparison.OrdinalIgnoreCase))
+                                appName = line.Replace(KeyName, string.Empty).Trim();
+                            else if (line.StartsWith(KeyOut, StringComparison.OrdinalIgnoreCase))
+                                appOut = line.Replace(KeyOut, string.Empty).Trim();
                             else
                                 // Echo the message
-                                Console.WriteLine("[Client] Echo: " + temp);
+                                Console.WriteLine("[Client] Echo: " + line);
                         }
                     }
 
